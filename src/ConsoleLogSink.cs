@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using Owlcat.Runtime.Core.Logging;
+
+namespace Core.Console
+{
+    internal class ConsoleLogSink : ILogSink
+    {
+        private const int _maxMessageBuffer = 10000;
+
+        private readonly Queue<LogEntry> _entries = new Queue<LogEntry>();
+
+        private static volatile int _idx;
+
+        private Guid _lastConsoleGuid;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Log(LogInfo logInfo)
+        {
+            int poor_mans_lock_enter = Interlocked.Increment(ref _idx);
+            _entries.Enqueue(new LogEntry(poor_mans_lock_enter, logInfo));
+            while (_entries.Count > _maxMessageBuffer)
+                _entries.Dequeue();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public LogEntry[] Poll(Guid consoleGuid)
+        {
+            if (_lastConsoleGuid != consoleGuid)
+            {
+                _lastConsoleGuid = consoleGuid;
+                return _entries.ToArray();
+            }
+
+            LogEntry[] result = _entries.ToArray();
+            _entries.Clear();
+            return result;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Destroy()
+        {
+            _entries.Clear();
+        }
+    }
+}
