@@ -49,6 +49,7 @@ namespace Core.Console
         internal RestServer(int port, Func<Guid, LogEntry[]> logGetter, CheatsManager cheatsManager)
         {
             Port = port;
+            _guid = Guid.NewGuid();
             _logsGetter = logGetter;
             _cheatsManager = cheatsManager;
             _cancellationTokenSource = new CancellationTokenSource();

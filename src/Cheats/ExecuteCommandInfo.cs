@@ -1,0 +1,7 @@
+namespace Core.Cheats
+{
+    public class ExecuteCommandInfo
+    {
+        public string Cheat { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Core.Cheats
+{
+    public class ExecuteExternalInfo
+    {
+        public string CommandLine { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Core.Cheats
+{
+    public class GetVariableInfo
+    {
+        public string Command { get; set; }
+
+        public string Name { get; set; }
+    }
+}
