@@ -20,29 +20,36 @@ namespace Core.Console
         public void Log(LogInfo logInfo)
         {
             int poor_mans_lock_enter = Interlocked.Increment(ref _idx);
-            _entries.Enqueue(new LogEntry(poor_mans_lock_enter, logInfo));
-            while (_entries.Count > _maxMessageBuffer)
-                _entries.Dequeue();
+            lock (_entries)
+            {
+                _entries.Enqueue(new LogEntry(poor_mans_lock_enter, logInfo));
+                while (_entries.Count > _maxMessageBuffer)
+                    _entries.Dequeue();
+            }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public LogEntry[] Poll(Guid consoleGuid)
         {
-            if (_lastConsoleGuid != consoleGuid)
+            lock (_entries)
             {
-                _lastConsoleGuid = consoleGuid;
-                return _entries.ToArray();
-            }
+                if (_lastConsoleGuid != consoleGuid)
+                {
+                    _lastConsoleGuid = consoleGuid;
+                    return _entries.ToArray();
+                }
 
-            LogEntry[] result = _entries.ToArray();
-            _entries.Clear();
-            return result;
+                LogEntry[] result = _entries.ToArray();
+                _entries.Clear();
+                return result;
+            }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Destroy()
         {
-            _entries.Clear();
+            lock (_entries)
+                _entries.Clear();
         }
     }
 }

@@ -57,7 +57,7 @@ namespace Core.Console
             _listener.Prefixes.Add($"http://localhost:{port}/");
             _listener.Start();
 
-            Task.Run(() => Listen(_cancellationTokenSource.Token));
+            _ = Listen(_cancellationTokenSource.Token);
         }
 
         public void Dispose()
@@ -83,6 +83,12 @@ namespace Core.Console
             using (var resp = context.Response)
             {
                 resp.ContentType = "application/json";
+                if (context.Request.Headers["Origin"] != null)
+                {
+                    resp.StatusCode = 403;
+                    return;
+                }
+
                 try
                 {
                     switch (context.Request.Url.AbsolutePath)

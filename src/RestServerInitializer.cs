@@ -15,7 +15,7 @@ namespace Core.Console
             var logSink = new ConsoleLogSink();
 
             var port = ParseDefaultPort();
-            if (port > 0)
+            if (port > 0 && _server == null)
                 LogChannelFactory.AddLogSink(logSink);
 
             if (port <= 0)

@@ -137,6 +137,11 @@ namespace Tests
             Assert.Equal(HttpStatusCode.InternalServerError, unknown.Status);
             Assert.Contains("Unknown cheat 'fly'", (string)JObject.Parse(unknown.Body)["Message"]);
             Assert.Equal(HttpStatusCode.InternalServerError, (await Send("issue", "{\"Cheat\":\"  \"}")).Status);
+
+            var fromPage = new HttpRequestMessage(HttpMethod.Post, "issue") { Content = new StringContent("{\"Cheat\":\"say from a page\"}") };
+            fromPage.Headers.Add("Origin", "http://example.com");
+            Assert.Equal(HttpStatusCode.Forbidden, (await Client.SendAsync(fromPage)).StatusCode);
+            Assert.DoesNotContain("from a page", await Logs());
         }
 
         [Fact]
