@@ -8,7 +8,7 @@ namespace Core.Console
 {
     internal class ConsoleLogSink : ILogSink
     {
-        private const int _maxMessageBuffer = 10000;
+        private const int MaxMessageBuffer = 10000;
 
         private readonly Queue<LogEntry> _entries = new Queue<LogEntry>();
 
@@ -19,11 +19,11 @@ namespace Core.Console
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Log(LogInfo logInfo)
         {
-            int poor_mans_lock_enter = Interlocked.Increment(ref _idx);
+            int index = Interlocked.Increment(ref _idx);
             lock (_entries)
             {
-                _entries.Enqueue(new LogEntry(poor_mans_lock_enter, logInfo));
-                while (_entries.Count > _maxMessageBuffer)
+                _entries.Enqueue(new LogEntry(index, logInfo));
+                while (_entries.Count > MaxMessageBuffer)
                     _entries.Dequeue();
             }
         }
