@@ -125,7 +125,6 @@ namespace Core.Console
                         case "/logs":
                         {
                             using var sr = new StreamReader(context.Request.InputStream);
-                            using var xr = new JsonTextReader(sr);
                             string maybeGuid = await sr.ReadToEndAsync();
                             if (Guid.TryParse(maybeGuid, out Guid result) is false)
                                 break;
@@ -158,7 +157,6 @@ namespace Core.Console
                         case "/autocomplete":
                         {
                             using var sr = new StreamReader(context.Request.InputStream);
-                            using var xr = new JsonTextReader(sr);
                             string command = await sr.ReadToEndAsync();
                             await Autocomplete(resp, command);
                             break;
@@ -224,10 +222,10 @@ namespace Core.Console
 
         private Task GetBindings(HttpListenerContext context)
         {
-            var descriptions = EventBus.CheatsByKeyBindings.Keys.Cast<object>().ToArray();
+            var bindings = EventBus.CheatsByKeyBindings.Keys.ToArray();
             using var streamWriter = new StreamWriter(context.Response.OutputStream);
             using var jsonTextWriter = new JsonTextWriter(streamWriter);
-            _jsonSerializer.Serialize(jsonTextWriter, descriptions);
+            _jsonSerializer.Serialize(jsonTextWriter, bindings);
             return Task.CompletedTask;
         }
 
