@@ -101,24 +101,24 @@ namespace Core.Console
                         case "/issue":
                         {
                             using var sr = new StreamReader(context.Request.InputStream);
-                            using var xr = new JsonTextReader(sr);
-                            var info = _jsonSerializer.Deserialize<ExecuteCommandInfo>(xr);
+                            using var jsonReader = new JsonTextReader(sr);
+                            var info = _jsonSerializer.Deserialize<ExecuteCommandInfo>(jsonReader);
                             await IssueCommand(resp, info);
                             break;
                         }
                         case "/getVar":
                         {
                             using var sr = new StreamReader(context.Request.InputStream);
-                            using var xr = new JsonTextReader(sr);
-                            var info = _jsonSerializer.Deserialize<GetVariableInfo>(xr);
+                            using var jsonReader = new JsonTextReader(sr);
+                            var info = _jsonSerializer.Deserialize<GetVariableInfo>(jsonReader);
                             await GetVariable(resp, info);
                             break;
                         }
                         case "/setVar":
                         {
                             using var sr = new StreamReader(context.Request.InputStream);
-                            using var xr = new JsonTextReader(sr);
-                            var info = _jsonSerializer.Deserialize<SetVariableInfo>(xr);
+                            using var jsonReader = new JsonTextReader(sr);
+                            var info = _jsonSerializer.Deserialize<SetVariableInfo>(jsonReader);
                             await SetVariable(resp, info);
                             break;
                         }
@@ -145,8 +145,8 @@ namespace Core.Console
                         case "/external":
                         {
                             using var sr = new StreamReader(context.Request.InputStream);
-                            using var xr = new JsonTextReader(sr);
-                            var info = _jsonSerializer.Deserialize<ExecuteExternalInfo>(xr);
+                            using var jsonReader = new JsonTextReader(sr);
+                            var info = _jsonSerializer.Deserialize<ExecuteExternalInfo>(jsonReader);
                             await IssueExternal(resp, info);
                             break;
                         }
