@@ -15,9 +15,6 @@ namespace Core.Console
             var logSink = new ConsoleLogSink();
 
             var port = ParseDefaultPort();
-            if (port > 0 && _server == null)
-                LogChannelFactory.AddLogSink(logSink);
-
             if (port <= 0)
             {
                 SimpleLog.Log("REST server is ***disabled***!", nameof(RestServer));
@@ -30,6 +27,7 @@ namespace Core.Console
                 return;
             }
 
+            LogChannelFactory.AddLogSink(logSink);
             _server = new RestServer(port, logSink.Poll, CheatsManager.Instance);
 
             SimpleLog.Log($"REST server is launched at :{port}!", nameof(RestServer));
