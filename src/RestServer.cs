@@ -86,6 +86,7 @@ namespace Core.Console
                 if (context.Request.Headers["Origin"] != null)
                 {
                     resp.StatusCode = 403;
+                    resp.KeepAlive = false;
                     return;
                 }
 
